@@ -301,6 +301,19 @@ namespace HelixPhone.Services
                 CallId = _currentCallId
             };
 
+            // The caller gave up while it rang: the ringing call is cleared as RejectCallAsync
+            // clears it, so the popup closes and the next INVITE rings.
+            var uas = _pendingUas;
+            uas.CallCancelled += (_, _) =>
+            {
+                if (_pendingUas != uas) return;
+                _log.Log("Caller cancelled", "INFO");
+                _pendingUas = null;
+                _userAgent = null;
+                _webhookService.FireStatusChange("available", null, null, null, null, _settingsService.GetSettings().Sip.Username);
+                IncomingCallCancelled?.Invoke(this, info);
+            };
+
             _webhookService.FireStatusChange(
                 "ringing",
                 "inbound",

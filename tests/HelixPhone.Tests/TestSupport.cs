@@ -204,13 +204,15 @@ internal sealed class SipPeer : IDisposable
     }
 
     /// <summary>
-    /// A request from the peer to the phone, with the given Call-ID and CSeq.
+    /// A request from the peer to the phone, with the given Call-ID and CSeq, in a new transaction
+    /// unless a branch is given.
     /// </summary>
-    public void Request(IPEndPoint phone, string method, string callId, int cseq, string headers = "", string body = "")
+    public void Request(IPEndPoint phone, string method, string callId, int cseq, string headers = "", string body = "",
+        string? branch = null)
     {
         var transport = Tcp ? "TCP" : "UDP";
         Send(phone, $"{method} sip:1000@{phone} SIP/2.0",
-            $"Via: SIP/2.0/{transport} 127.0.0.1:{Port};branch=z9hG4bKpeer{Interlocked.Increment(ref _branch)}\r\n" +
+            $"Via: SIP/2.0/{transport} 127.0.0.1:{Port};branch={branch ?? "z9hG4bKpeer" + Interlocked.Increment(ref _branch)}\r\n" +
             $"Max-Forwards: 70\r\nCall-ID: {callId}\r\nCSeq: {cseq} {method}\r\n{headers}", body);
     }
 

@@ -13,10 +13,12 @@ public class CallTests
     internal static int SdpPort(string message) => int.Parse(Regex.Match(message, @"m=audio (\d+)").Groups[1].Value);
 
     /// <summary>
-    /// True when an RTP packet reaches the socket within the time, after what was queued is dropped.
+    /// True when an RTP packet reaches the socket within the time, after what was already sent is
+    /// dropped.
     /// </summary>
-    internal static async Task<bool> Receives(UdpClient rtp, int ms = 400)
+    internal static async Task<bool> Receives(UdpClient rtp, int ms = 1000)
     {
+        await Task.Delay(50);
         while (rtp.Available > 0) await rtp.ReceiveAsync();
         return await Task.WhenAny(rtp.ReceiveAsync(), Task.Delay(ms)) is Task<UdpReceiveResult>;
     }
@@ -191,6 +193,10 @@ public class CallTests
         phone.Sip.IncomingCallCancelled += (_, info) => cancelled.TrySetResult(info);
 
         await Ring(phone, peer, contact, "in-4", 4000, "z9hG4bKring4");
+        peer.Next("SIP/2.0 180");
+        // The caller's INVITE sent again is the same call: it rings again, it is not busy.
+        peer.Request(contact, "INVITE", "in-4", 1, CallerHeaders(contact, peer) + "Content-Type: application/sdp\r\n",
+            SipPeer.Sdp(4000), "z9hG4bKring4");
         peer.Next("SIP/2.0 180");
         peer.Request(contact, "CANCEL", "in-4", 1, CallerHeaders(contact, peer), "", "z9hG4bKring4");
 

@@ -95,6 +95,21 @@ public class RegistrationTests
     }
 
     [Fact]
+    public async Task An_unanswered_register_is_sent_again_in_the_same_transaction()
+    {
+        using var peer = new SipPeer();
+        using var phone = new Phone(null, peer);
+
+        phone.Sip.Register();
+        var first = peer.Next("REGISTER");
+        var again = peer.Next("REGISTER", 2000);
+        Assert.Equal(SipPeer.Header(first.Text, "Via"), SipPeer.Header(again.Text, "Via"));
+        peer.Reply(again, 200, "OK");
+
+        await TestEnvironment.WaitFor(() => phone.Sip.IsRegistered);
+    }
+
+    [Fact]
     public void Options_to_the_registered_contact_gets_200()
     {
         using var peer = new SipPeer();

@@ -39,7 +39,7 @@ namespace SIPSorcery.Net
 {
     public enum SDPMediaTypesEnum { audio }
 
-    public enum MediaStreamStatusEnum { SendRecv, SendOnly, RecvOnly, Inactive }
+    public enum MediaStreamStatusEnum { SendRecv, RecvOnly, Inactive }
 
     public class RTPHeader
     {
@@ -220,7 +220,7 @@ namespace SIPSorcery.Media
 
         private void SendAudio(uint duration, byte[] sample)
         {
-            if (_status is MediaStreamStatusEnum.SendRecv or MediaStreamStatusEnum.SendOnly)
+            if (_status == MediaStreamStatusEnum.SendRecv)
                 Send(AudioPayloadType, sample, false);
             lock (_sendLock) _timestamp += duration;
         }
@@ -254,7 +254,7 @@ namespace SIPSorcery.Media
                 catch (Exception) { return; }
 
                 if (!AcceptRtpFromAny && !result.RemoteEndPoint.Equals(_remote)) continue;
-                if (_status is MediaStreamStatusEnum.Inactive or MediaStreamStatusEnum.SendOnly) continue;
+                if (_status == MediaStreamStatusEnum.Inactive) continue;
                 var packet = RTPPacket.Parse(result.Buffer, result.Buffer.Length);
                 if (packet == null) continue;
                 OnRtpPacketReceived?.Invoke(result.RemoteEndPoint, SDPMediaTypesEnum.audio, packet);

@@ -16,9 +16,6 @@ public enum SIPResponseStatusCodesEnum
     Trying = 100,
     Ringing = 180,
     Ok = 200,
-    Accepted = 202,
-    Unauthorised = 401,
-    ProxyAuthenticationRequired = 407,
     CallLegTransactionDoesNotExist = 481,
     BusyHere = 486,
     RequestTerminated = 487,
@@ -249,8 +246,6 @@ public abstract class SIPMessage
         Header.Write(sb, body.Length);
         return Encoding.UTF8.GetBytes(sb.ToString()).Concat(body).ToArray();
     }
-
-    public override string ToString() => Encoding.UTF8.GetString(ToBytes());
 
     internal static SIPMethodsEnum ParseMethod(string s) =>
         Enum.TryParse<SIPMethodsEnum>(s, false, out var m) ? m : SIPMethodsEnum.UNKNOWN;

@@ -1,9 +1,7 @@
 // A small replacement for the SIPSorcery package, written from HelixPhone's calls (NuGet does not
 // serve the package here): registration with a registrar, and digest authentication (RFC 2617).
-using System.Net;
 using System.Security.Cryptography;
 using System.Text;
-using SIPSorcery.SIP;
 
 namespace SIPSorcery.SIP.App;
 

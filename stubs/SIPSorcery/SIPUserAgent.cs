@@ -51,8 +51,6 @@ namespace SIPSorcery.SIP
 
 namespace SIPSorcery.SIP.App
 {
-    using SIPSorcery.SIP;
-
     /// <summary>
     /// An incoming call that is ringing until it is answered or rejected.
     /// </summary>

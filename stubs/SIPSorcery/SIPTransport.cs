@@ -173,6 +173,12 @@ public class SIPTransport
     internal static readonly TimeSpan T2 = TimeSpan.FromSeconds(4);
     internal static readonly TimeSpan TransactionTimeout = TimeSpan.FromSeconds(32);
 
+    /// <summary>
+    /// The next resend interval: doubled, and no longer than T2 unless uncapped (an INVITE).
+    /// </summary>
+    internal static TimeSpan NextInterval(TimeSpan interval, bool capped = true) =>
+        capped && interval * 2 > T2 ? T2 : interval * 2;
+
     private readonly List<SIPChannel> _channels = new();
     private readonly ConcurrentDictionary<string, ClientTransaction> _clientTransactions = new();
     private readonly ConcurrentDictionary<string, ServerTransaction> _serverTransactions = new();
@@ -312,7 +318,7 @@ public class SIPTransport
             if (tx.Answered || DateTime.UtcNow - started >= TransactionTimeout) return;
             SIPRequestRetransmitTraceEvent?.Invoke(tx, tx.Request, count);
             await channel.SendAsync(destination, bytes);
-            interval = tx.Request.Method == SIPMethodsEnum.INVITE ? interval * 2 : TimeSpan.FromTicks(Math.Min((interval * 2).Ticks, T2.Ticks));
+            interval = NextInterval(interval, tx.Request.Method != SIPMethodsEnum.INVITE);
         }
     }
 

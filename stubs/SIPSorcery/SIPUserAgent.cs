@@ -270,7 +270,7 @@ namespace SIPSorcery.SIP.App
             {
                 if (await Task.WhenAny(ackReceived, Task.Delay(interval)) == ackReceived || !IsCallActive) return;
                 await _transport.SendResponseAsync(ok);
-                interval = TimeSpan.FromTicks(Math.Min((interval * 2).Ticks, SIPTransport.T2.Ticks));
+                interval = SIPTransport.NextInterval(interval);
             }
         }
 

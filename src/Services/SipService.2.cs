@@ -645,6 +645,11 @@ namespace HelixPhone.Services
                     _userAgent.Hangup();
                     _log.Log("Call hung up", "INFO");
                 }
+                else
+                {
+                    // A call placed and not answered yet is cancelled, so the far end stops ringing.
+                    _userAgent?.Cancel();
+                }
 
                 // Runs even when no call is active, so a call that is still ringing or being set
                 // up is also recorded and torn down.

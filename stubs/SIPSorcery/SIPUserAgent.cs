@@ -106,6 +106,7 @@ namespace SIPSorcery.SIP.App
         private SIPRequest? _pendingInvite;
         private SIPServerUserAgent? _uas;
         private TaskCompletionSource? _ackReceived;
+        private bool _cancelled;
 
         public event Action<SIPUserAgent, SIPResponse>? ClientCallTrying;
         public event Action<SIPUserAgent, SIPResponse>? ClientCallRinging;
@@ -139,7 +140,8 @@ namespace SIPSorcery.SIP.App
             _transport.AddDialog(callId, OnInDialogRequest);
 
             KeyValuePair<string, string>? auth = null;
-            for (int cseq = 1; ; cseq++)
+            // Cancel stops a challenged INVITE from being sent again.
+            for (int cseq = 1; !_cancelled; cseq++)
             {
                 var invite = new SIPRequest { Method = SIPMethodsEnum.INVITE, URI = uri, Body = offer };
                 invite.Header.From = from;
@@ -186,12 +188,13 @@ namespace SIPSorcery.SIP.App
                 ack.Header.CSeq = cseq;
                 await _transport.SendRequestAsync(ack);
 
-                if (!mediaSession.SetRemoteDescription(resp.Body))
+                if (_cancelled || !mediaSession.SetRemoteDescription(resp.Body))
                 {
-                    // An answer this side cannot use: the call is ended at once.
+                    // An answer that crossed the CANCEL, or one this side cannot use: the call is
+                    // ended at once.
                     IsCallActive = true;
                     Hangup();
-                    ClientCallFailed?.Invoke(this, "No common audio format in the answer", resp);
+                    ClientCallFailed?.Invoke(this, _cancelled ? "Cancelled" : "No common audio format in the answer", resp);
                     return false;
                 }
                 IsCallActive = true;
@@ -199,13 +202,18 @@ namespace SIPSorcery.SIP.App
                 ClientCallAnswered?.Invoke(this, resp);
                 return true;
             }
+            _transport.RemoveDialog(callId);
+            ClientCallFailed?.Invoke(this, "Cancelled", null);
+            return false;
         }
 
         /// <summary>
-        /// Cancels the INVITE while it has no final response.
+        /// Cancels the INVITE while it has no final response; a call answered after this is ended at
+        /// once.
         /// </summary>
         public void Cancel()
         {
+            _cancelled = true;
             var invite = _pendingInvite;
             if (invite == null) return;
             var cancel = new SIPRequest { Method = SIPMethodsEnum.CANCEL, URI = invite.URI };

@@ -116,6 +116,29 @@ public class CallTests
     }
 
     [Fact]
+    public async Task Outgoing_call_hung_up_while_ringing_is_cancelled_and_does_not_connect()
+    {
+        using var peer = new SipPeer();
+        using var phone = new Phone(null, peer);
+        peer.Register(phone);
+
+        var call = phone.Sip.MakeCallAsync("2000");
+        var invite = peer.Next("INVITE");
+        peer.Reply(invite, 180, "Ringing");
+        await TestEnvironment.WaitFor(() => { lock (phone.CallStates) return phone.CallStates.Contains("Ringing"); });
+        phone.Sip.Hangup();
+
+        var cancel = peer.Next("CANCEL");
+        Assert.Equal(SipPeer.Header(invite.Text, "Call-ID"), SipPeer.Header(cancel.Text, "Call-ID"));
+        Assert.Equal(SipPeer.Header(invite.Text, "Via"), SipPeer.Header(cancel.Text, "Via"));
+        peer.Reply(cancel, 200, "OK");
+        peer.Reply(invite, 487, "Request Terminated");
+        Assert.False(await call);
+        peer.Next("ACK");
+        lock (phone.CallStates) Assert.DoesNotContain("Connected", phone.CallStates);
+    }
+
+    [Fact]
     public async Task Incoming_call_is_answered_recorded_busy_to_others_and_hung_up_by_the_caller()
     {
         using var peer = new SipPeer();

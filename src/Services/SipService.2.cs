@@ -243,9 +243,10 @@ namespace HelixPhone.Services
         {
             try
             {
-                // Any request whose CSeq method is INVITE goes to the invite handler. OPTIONS gets
-                // 200 OK. Every other request gets no response here.
-                if (sipRequest.Header.CSeqMethod == SIPMethodsEnum.INVITE)
+                // An INVITE with no To tag is a new call and goes to the invite handler; one with a
+                // tag (a re-INVITE) belongs to its call's user agent. OPTIONS gets 200 OK. Every
+                // other request gets no response here.
+                if (sipRequest.Header.CSeqMethod == SIPMethodsEnum.INVITE && sipRequest.Header.To.ToTag == null)
                     return HandleIncomingInvite(sipRequest, remoteEndPoint);
 
                 if (sipRequest.Method == SIPMethodsEnum.OPTIONS)
@@ -264,9 +265,9 @@ namespace HelixPhone.Services
 
         private Task HandleIncomingInvite(SIPRequest sipRequest, SIPEndPoint remoteEndPoint)
         {
-            // Only one call at a time. A second INVITE gets 486 Busy Here while a call is active
-            // or an earlier one is still ringing (_pendingUas set).
-            if (IsInCall || _pendingUas != null)
+            // Only one call at a time. A second INVITE gets 486 Busy Here while a call is active,
+            // an earlier one is still ringing (_pendingUas set) or an own call is being placed.
+            if (IsInCall || _pendingUas != null || _userAgent != null)
             {
                 var busyResp = SIPResponse.GetResponse(sipRequest, SIPResponseStatusCodesEnum.BusyHere, null);
                 return _sipTransport!.SendResponseAsync(busyResp);
@@ -331,8 +332,8 @@ namespace HelixPhone.Services
         {
             var audioSettings = _settingsService.GetSettings().Audio;
 
-            // A new endpoint is created for every session. _audioEndPoint always refers to the
-            // most recently created one.
+            // A new endpoint is created for every session. _audioEndPoint refers to the most
+            // recently created one, except that of an attended transfer's consult call.
             _audioEndPoint = new SIPSorceryMedia.Windows.WindowsAudioEndPoint(
                 new AudioEncoder(),
                 audioSettings.OutputDeviceIndex,
@@ -639,6 +640,11 @@ namespace HelixPhone.Services
                     _transferAgent = null;
                     _transferMediaSession = null;
                 }
+                else
+                {
+                    // A consult call still ringing is cancelled as well.
+                    _transferAgent?.Cancel();
+                }
 
                 if (_userAgent?.IsCallActive == true)
                 {
@@ -647,8 +653,10 @@ namespace HelixPhone.Services
                 }
                 else
                 {
-                    // A call placed and not answered yet is cancelled, so the far end stops ringing.
+                    // A call placed and not answered yet is cancelled, and one still ringing here is
+                    // declined as RejectCallAsync declines it, so the far end stops ringing.
                     _userAgent?.Cancel();
+                    _pendingUas?.Reject(SIPResponseStatusCodesEnum.BusyHere, null);
                 }
 
                 // Runs even when no call is active, so a call that is still ringing or being set
@@ -789,7 +797,10 @@ namespace HelixPhone.Services
                 var settings = _settingsService.GetSettings().Sip;
 
                 _transferAgent = new SIPUserAgent(_sipTransport, null);
+                // The main call's endpoint is kept, so CleanupCall detaches the recording from it.
+                var mainAudioEndPoint = _audioEndPoint;
                 _transferMediaSession = CreateMediaSession();
+                _audioEndPoint = mainAudioEndPoint;
 
                 var destUri = SIPURI.ParseSIPURIRelaxed($"sip:{destination}@{settings.Server}:{settings.Port}");
                 var fromHeader = $"\"{settings.DisplayName}\" <sip:{settings.Username}@{settings.Server}>";

@@ -131,6 +131,7 @@ namespace SIPSorcery.Media
         private volatile MediaStreamStatusEnum _status = MediaStreamStatusEnum.SendRecv;
         private volatile bool _closed;
         private int _dtmfPayloadType = DtmfPayloadDefault;
+        private volatile string _remoteDirection = "sendrecv";
 
         /// <summary>
         /// The payload type both sides agreed on; -1 until then.
@@ -169,7 +170,11 @@ namespace SIPSorcery.Media
             if (offer || AudioPayloadType == 8) lines.Add("a=rtpmap:8 PCMA/8000");
             if (_dtmfPayloadType >= 0)
                 lines.AddRange(new[] { $"a=rtpmap:{_dtmfPayloadType} telephone-event/8000", $"a=fmtp:{_dtmfPayloadType} 0-16" });
-            lines.Add("a=sendrecv");
+            // An answer mirrors the direction of the far end's offer: a hold (sendonly) gets recvonly.
+            lines.Add(offer ? "a=sendrecv" : _remoteDirection switch
+            {
+                "sendonly" => "a=recvonly", "recvonly" => "a=sendonly", "inactive" => "a=inactive", _ => "a=sendrecv",
+            });
             return string.Join("\r\n", lines) + "\r\n";
         }
 
@@ -183,6 +188,7 @@ namespace SIPSorcery.Media
             string? address = null;
             int port = 0;
             int dtmf = -1;
+            var direction = "sendrecv";
             var formats = Array.Empty<string>();
             foreach (var line in sdp.Split('\n').Select(l => l.Trim()))
             {
@@ -195,11 +201,13 @@ namespace SIPSorcery.Media
                 }
                 else if (line.StartsWith("a=rtpmap:") && line.Contains("telephone-event", StringComparison.OrdinalIgnoreCase))
                     dtmf = int.Parse(line[9..].Split(' ')[0]);
+                else if (line is "a=sendonly" or "a=recvonly" or "a=inactive") direction = line[2..];
             }
             var codec = formats.FirstOrDefault(f => f is "0" or "8");
             if (codec == null || address == null) return false;
             AudioPayloadType = int.Parse(codec);
             _dtmfPayloadType = dtmf;
+            _remoteDirection = direction;
             _remote = new IPEndPoint(IPAddress.Parse(address), port);
             return true;
         }
@@ -220,7 +228,8 @@ namespace SIPSorcery.Media
 
         private void SendAudio(uint duration, byte[] sample)
         {
-            if (_status == MediaStreamStatusEnum.SendRecv)
+            // Nothing is sent while muted or held here, or while the far end takes no audio.
+            if (_status == MediaStreamStatusEnum.SendRecv && _remoteDirection is "sendrecv" or "recvonly")
                 Send(AudioPayloadType, sample, false);
             lock (_sendLock) _timestamp += duration;
         }

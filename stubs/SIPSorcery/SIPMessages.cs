@@ -146,11 +146,16 @@ public class SIPFromHeader : SIPNameAddr
     public SIPURI FromURI => URI;
 }
 
+public class SIPToHeader : SIPNameAddr
+{
+    public string? ToTag => Tag;
+}
+
 public class SIPHeader
 {
     public List<string> Vias { get; } = new();
     public SIPFromHeader From { get; set; } = new();
-    public SIPNameAddr To { get; set; } = new();
+    public SIPToHeader To { get; set; } = new();
     public string CallId { get; set; } = string.Empty;
     public int CSeq { get; set; }
     public SIPMethodsEnum CSeqMethod { get; set; }
@@ -194,7 +199,7 @@ public class SIPHeader
         {
             case "via": Vias.AddRange(value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)); break;
             case "from": From = SIPNameAddr.Parse<SIPFromHeader>(value); break;
-            case "to": To = SIPNameAddr.Parse<SIPNameAddr>(value); break;
+            case "to": To = SIPNameAddr.Parse<SIPToHeader>(value); break;
             case "call-id": CallId = value; break;
             case "cseq":
                 var parts = value.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -310,7 +315,7 @@ public class SIPResponse : SIPMessage
         };
         resp.Header.Vias.AddRange(request.Header.Vias);
         resp.Header.From = request.Header.From;
-        resp.Header.To = SIPNameAddr.Parse<SIPNameAddr>(request.Header.To.ToString());
+        resp.Header.To = SIPNameAddr.Parse<SIPToHeader>(request.Header.To.ToString());
         if (status != SIPResponseStatusCodesEnum.Trying && resp.Header.To.Tag == null)
             resp.Header.To.Tag = SIPTransport.NewTag();
         resp.Header.CallId = request.Header.CallId;

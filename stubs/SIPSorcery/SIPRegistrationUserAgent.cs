@@ -168,7 +168,7 @@ public class SIPRegistrationUserAgent
                 };
                 var aor = new SIPURI { User = _username, Host = _registrar.Host };
                 request.Header.From = new SIPFromHeader { URI = aor, Tag = _fromTag };
-                request.Header.To = new SIPNameAddr { URI = aor };
+                request.Header.To = new SIPToHeader { URI = aor };
                 request.Header.CallId = _callId;
                 request.Header.CSeq = Interlocked.Increment(ref _cseq);
                 request.Header.CSeqMethod = SIPMethodsEnum.REGISTER;

@@ -134,7 +134,7 @@ namespace SIPSorcery.SIP.App
             var destination = await SIPTransport.ResolveAsync(uri);
             var from = SIPNameAddr.Parse<SIPFromHeader>(descriptor.From);
             from.Tag = SIPTransport.NewTag();
-            var to = SIPNameAddr.Parse<SIPNameAddr>(descriptor.To);
+            var to = SIPNameAddr.Parse<SIPToHeader>(descriptor.To);
             var callId = Guid.NewGuid().ToString();
             var offer = mediaSession.CreateOffer(descriptor.MangleIPAddress ?? SIPTransport.LocalAddressFor(destination.Address));
             _transport.AddDialog(callId, OnInDialogRequest);
@@ -328,7 +328,7 @@ namespace SIPSorcery.SIP.App
             var request = new SIPRequest { Method = method, URI = d.RemoteTarget };
             request.Header.From = SIPNameAddr.Parse<SIPFromHeader>(d.LocalUserField.ToString());
             request.Header.From.Tag = d.LocalTag;
-            request.Header.To = SIPNameAddr.Parse<SIPNameAddr>(d.RemoteUserField.ToString());
+            request.Header.To = SIPNameAddr.Parse<SIPToHeader>(d.RemoteUserField.ToString());
             request.Header.To.Tag = d.RemoteTag;
             request.Header.CallId = d.CallId;
             request.Header.CSeq = method == SIPMethodsEnum.ACK ? d.CSeq : Interlocked.Increment(ref d.CSeq);
@@ -352,12 +352,27 @@ namespace SIPSorcery.SIP.App
 
         /// <summary>
         /// Requests within this call's dialog: the far end hangs up (BYE), gives up ringing
-        /// (CANCEL), acknowledges the answer (ACK) or reports a transfer's progress (NOTIFY).
+        /// (CANCEL), acknowledges the answer (ACK), holds or resumes the call (INVITE) or reports a
+        /// transfer's progress (NOTIFY).
         /// </summary>
         private void OnInDialogRequest(SIPRequest request)
         {
             switch (request.Method)
             {
+                case SIPMethodsEnum.INVITE when IsCallActive && _media != null:
+                    if (!_media.SetRemoteDescription(request.Body))
+                    {
+                        _ = _transport.SendResponseAsync(SIPResponse.GetResponse(request, SIPResponseStatusCodesEnum.NotAcceptableHere, null));
+                        return;
+                    }
+                    var ok = SIPResponse.GetResponse(request, SIPResponseStatusCodesEnum.Ok, null);
+                    ok.Header.Contact = _transport.ContactFor(Dialogue!.LocalUserField.URI.User, request.RemoteEndPoint!, request.Channel!.Protocol);
+                    ok.Header.ContentType = "application/sdp";
+                    ok.Body = _media.CreateAnswer(SIPTransport.LocalAddressFor(request.RemoteEndPoint!.Address));
+                    _ackReceived = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+                    _ = _transport.SendResponseAsync(ok);
+                    if (request.Channel.Protocol == SIPProtocolsEnum.udp) _ = ResendUntilAck(ok, _ackReceived.Task);
+                    return;
                 case SIPMethodsEnum.ACK:
                     _ackReceived?.TrySetResult();
                     return;

@@ -120,12 +120,15 @@ public class CallTests
     {
         using var peer = new SipPeer();
         using var phone = new Phone(null, peer);
-        peer.Register(phone);
+        var contact = peer.Register(phone);
 
         var call = phone.Sip.MakeCallAsync("2000");
         var invite = peer.Next("INVITE");
         peer.Reply(invite, 180, "Ringing");
         await TestEnvironment.WaitFor(() => { lock (phone.CallStates) return phone.CallStates.Contains("Ringing"); });
+        // A caller ringing in while this call is placed is turned away.
+        peer.Request(contact, "INVITE", "in-0", 1, CallerHeaders(contact, peer) + "Content-Type: application/sdp\r\n", SipPeer.Sdp(4000));
+        Assert.Contains("Call-ID: in-0", peer.Next("SIP/2.0 486").Text);
         phone.Sip.Hangup();
 
         var cancel = peer.Next("CANCEL");
@@ -204,6 +207,11 @@ public class CallTests
         Assert.Contains("Call-ID: in-3", peer.Next("SIP/2.0 486").Text);
         var row = await LastHistoryRow(phone);
         Assert.Equal(("inbound", "1001", "rejected"), (row.Direction, row.RemoteNumber, row.Disposition));
+
+        // Hang up while a call rings here declines it too.
+        await Ring(phone, peer, contact, "in-3b", 4000);
+        phone.Sip.Hangup();
+        Assert.Contains("Call-ID: in-3b", peer.Next("SIP/2.0 486").Text);
     }
 
     [Fact]
@@ -263,7 +271,7 @@ public class CallTests
         using var hook = new HttpSink();
         using var phone = new Phone(s => s.Webhook.EndpointUrl = hook.Url, peer);
         peer.Register(phone);
-        await CallAnswered(peer, phone, rtp);
+        var invite = await CallAnswered(peer, phone, rtp);
         Assert.True(await Receives(rtp));
 
         phone.Sip.ToggleMute();
@@ -277,6 +285,17 @@ public class CallTests
         Assert.False(await Receives(rtp));
         await phone.Sip.ToggleHoldAsync();
         Assert.True(await Receives(rtp));
+
+        // The far end holds the call with a re-INVITE: it is answered recvonly and the call stays.
+        var dialog = $"From: {SipPeer.Header(invite.Text, "To")};tag=peer\r\nTo: {SipPeer.Header(invite.Text, "From")}\r\n";
+        peer.Request(invite.From, "INVITE", SipPeer.Header(invite.Text, "Call-ID")!, 1,
+            dialog + "Content-Type: application/sdp\r\n", SipPeer.Sdp(((IPEndPoint)rtp.Client.LocalEndPoint!).Port) + "a=sendonly\r\n");
+        var held = peer.Next("SIP/2.0 200");
+        Assert.Contains("CSeq: 1 INVITE", held.Text);
+        Assert.Contains("a=recvonly", held.Text);
+        peer.Request(invite.From, "ACK", SipPeer.Header(invite.Text, "Call-ID")!, 1, dialog);
+        Assert.True(phone.Sip.IsInCall);
+        Assert.False(await Receives(rtp));
 
         var statuses = hook.Requests.Select(r => Regex.Match(r.Body, "\"status\":\"(\\w+)\"").Groups[1].Value);
         await TestEnvironment.WaitFor(() => statuses.Contains("hold"));

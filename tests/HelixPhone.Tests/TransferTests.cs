@@ -115,4 +115,26 @@ public class TransferTests
         Assert.True(phone.Sip.IsInCall);
         Assert.True(await CallTests.Receives(rtp));
     }
+
+    [Fact]
+    public async Task Hang_up_while_the_consult_call_rings_ends_the_first_and_cancels_the_consult()
+    {
+        using var peer = new SipPeer();
+        using var rtp = CallTests.Rtp();
+        using var phone = new Phone(null, peer);
+        peer.Register(phone);
+        var first = await CallTests.CallAnswered(peer, phone, rtp);
+        var start = phone.Sip.StartAttendedTransferAsync("3000");
+        var consult = peer.Next("INVITE sip:3000@");
+        peer.Reply(consult, 180, "Ringing");
+
+        phone.Sip.Hangup();
+        Assert.Equal(SipPeer.Header(first.Text, "Call-ID"), SipPeer.Header(peer.Next("BYE").Text, "Call-ID"));
+        var cancel = peer.Next("CANCEL");
+        Assert.Equal(SipPeer.Header(consult.Text, "Call-ID"), SipPeer.Header(cancel.Text, "Call-ID"));
+        peer.Reply(cancel, 200, "OK");
+        peer.Reply(consult, 487, "Request Terminated");
+        Assert.False(await start);
+        Assert.False(phone.Sip.IsInAttendedTransfer);
+    }
 }

@@ -59,9 +59,10 @@ public class AudioService
 
     public bool TestAudio(int outputDeviceIndex)
     {
+        WaveOutEvent? waveOut = null;
         try
         {
-            var waveOut = new WaveOutEvent { DeviceNumber = outputDeviceIndex };
+            waveOut = new WaveOutEvent { DeviceNumber = outputDeviceIndex };
             // An 8000 Hz mono 440 Hz sine, cut to 500 ms by Take.
             var sine = new OffsetSampleProvider(
                 new SignalGenerator(8000, 1)
@@ -90,6 +91,7 @@ public class AudioService
         catch (Exception ex)
         {
             _log.Error($"Audio test failed: {ex.Message}");
+            waveOut?.Dispose();
             return false;
         }
     }

@@ -132,10 +132,12 @@ public class ActiveCallViewModel : ViewModelBase
         ToggleTransferPanelCommand = new RelayCommand(() =>
         {
             ShowTransferPanel = !ShowTransferPanel;
-            // Closing the panel also drops any typed number and the attended-transfer flag.
+            // Closing the panel also drops any typed number and cancels an attended transfer's
+            // consult call, as the cancel button does.
             if (!ShowTransferPanel)
             {
                 TransferNumber = string.Empty;
+                if (IsInAttendedTransfer) CancelTransferCommand.Execute(null);
                 IsInAttendedTransfer = false;
             }
         });

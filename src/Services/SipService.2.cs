@@ -266,8 +266,8 @@ namespace HelixPhone.Services
         private Task HandleIncomingInvite(SIPRequest sipRequest, SIPEndPoint remoteEndPoint)
         {
             // Only one call at a time. A second INVITE gets 486 Busy Here while a call is active,
-            // an earlier one is still ringing (_pendingUas set) or an own call is being placed.
-            if (IsInCall || _pendingUas != null || _userAgent != null)
+            // an earlier one is still ringing or an own call is being placed: each holds _userAgent.
+            if (_userAgent != null)
             {
                 var busyResp = SIPResponse.GetResponse(sipRequest, SIPResponseStatusCodesEnum.BusyHere, null);
                 return _sipTransport!.SendResponseAsync(busyResp);

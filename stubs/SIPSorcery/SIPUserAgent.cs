@@ -253,9 +253,6 @@ namespace SIPSorcery.SIP.App
             _media = mediaSession;
             uas.IsFinished = true;
             var ok = uas.Response(SIPResponseStatusCodesEnum.Ok);
-            ok.Header.Contact = _transport.ContactFor(invite.URI.User, invite.RemoteEndPoint!, invite.Channel!.Protocol);
-            ok.Header.ContentType = "application/sdp";
-            ok.Body = mediaSession.CreateAnswer(SIPTransport.LocalAddressFor(invite.RemoteEndPoint!.Address));
             Dialogue = new SIPDialogue
             {
                 CallId = invite.Header.CallId, LocalTag = uas.LocalTag, RemoteTag = invite.Header.From.Tag ?? string.Empty,
@@ -263,11 +260,24 @@ namespace SIPSorcery.SIP.App
                 RemoteTarget = invite.Header.Contact?.URI ?? invite.Header.From.URI,
             };
             IsCallActive = true;
-            _ackReceived = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-            await _transport.SendResponseAsync(ok);
+            await SendAnswer(invite, ok, invite.URI.User);
             mediaSession.Start();
-            if (invite.Channel.Protocol == SIPProtocolsEnum.udp) _ = ResendUntilAck(ok, _ackReceived.Task);
             return true;
+        }
+
+        /// <summary>
+        /// Sends the 200 OK to an INVITE with this side's SDP answer, again over UDP until the ACK
+        /// comes.
+        /// </summary>
+        private Task SendAnswer(SIPRequest invite, SIPResponse ok, string contactUser)
+        {
+            ok.Header.Contact = _transport.ContactFor(contactUser, invite.RemoteEndPoint!, invite.Channel!.Protocol);
+            ok.Header.ContentType = "application/sdp";
+            ok.Body = _media!.CreateAnswer(SIPTransport.LocalAddressFor(invite.RemoteEndPoint!.Address));
+            _ackReceived = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            var sent = _transport.SendResponseAsync(ok);
+            if (invite.Channel.Protocol == SIPProtocolsEnum.udp) _ = ResendUntilAck(ok, _ackReceived.Task);
+            return sent;
         }
 
         private async Task ResendUntilAck(SIPResponse ok, Task ackReceived)
@@ -365,13 +375,7 @@ namespace SIPSorcery.SIP.App
                         _ = _transport.SendResponseAsync(SIPResponse.GetResponse(request, SIPResponseStatusCodesEnum.NotAcceptableHere, null));
                         return;
                     }
-                    var ok = SIPResponse.GetResponse(request, SIPResponseStatusCodesEnum.Ok, null);
-                    ok.Header.Contact = _transport.ContactFor(Dialogue!.LocalUserField.URI.User, request.RemoteEndPoint!, request.Channel!.Protocol);
-                    ok.Header.ContentType = "application/sdp";
-                    ok.Body = _media.CreateAnswer(SIPTransport.LocalAddressFor(request.RemoteEndPoint!.Address));
-                    _ackReceived = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-                    _ = _transport.SendResponseAsync(ok);
-                    if (request.Channel.Protocol == SIPProtocolsEnum.udp) _ = ResendUntilAck(ok, _ackReceived.Task);
+                    _ = SendAnswer(request, SIPResponse.GetResponse(request, SIPResponseStatusCodesEnum.Ok, null), Dialogue!.LocalUserField.URI.User);
                     return;
                 case SIPMethodsEnum.ACK:
                     _ackReceived?.TrySetResult();

@@ -227,10 +227,10 @@ namespace HelixPhone.Services
         {
             try
             {
-                var json = await _httpClient.GetStringAsync("https://api.ipify.org");
+                var ipText = await _httpClient.GetStringAsync("https://api.ipify.org");
                 // Text that is not an IP address throws, and the catch handles it.
                 // _publicIPAddress then keeps its earlier value, which may be null.
-                _publicIPAddress = IPAddress.Parse(json.Trim());
+                _publicIPAddress = IPAddress.Parse(ipText.Trim());
                 _log.Log($"Public IP discovered: {_publicIPAddress}", "INFO");
             }
             catch (Exception ex)
@@ -915,8 +915,8 @@ namespace HelixPhone.Services
 
             try
             {
-                int callLogId = 0;
-                _recordingService.StartRecording(toNumber, fromNumber, callLogId);
+                int localPayloadType = 0;
+                _recordingService.StartRecording(toNumber, fromNumber, localPayloadType);
 
                 // Subscribe to local audio encoded samples (what we send)
                 if (_audioEndPoint != null)

@@ -320,6 +320,6 @@ public class CallRecordingService
                 await Task.Delay(2000);
         }
 
-        _log.Error("Recording upload failed after 3 attempts: " + System.IO.Path.GetFileName(filePath));
+        _log.Error($"Recording upload failed after {maxRetries} attempts: " + System.IO.Path.GetFileName(filePath));
     }
 }

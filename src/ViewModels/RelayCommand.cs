@@ -57,7 +57,7 @@ public class AsyncRelayCommand : ICommand
         remove => CommandManager.RequerySuggested -= value;
     }
 
-    public bool CanExecute(object? parameter) => !(_isExecuting) && (_canExecute?.Invoke(parameter) ?? true);
+    public bool CanExecute(object? parameter) => !_isExecuting && (_canExecute?.Invoke(parameter) ?? true);
 
     /// <summary>
     /// Because Execute is async void, an exception from the task never reaches the caller. It

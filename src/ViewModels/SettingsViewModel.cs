@@ -169,29 +169,29 @@ public class SettingsViewModel : ViewModelBase
                 DisplayName = SipDisplayName,
                 RegistrationExpiry = SipRegistrationExpiry
             },
-            Audio = new HelixPhone.Models.AudioSettings
+            Audio = new AudioSettings
             {
                 InputDeviceIndex = SelectedInputIndex,
                 OutputDeviceIndex = SelectedOutputIndex,
                 Volume = Volume
             },
-            Webhook = new HelixPhone.Models.WebhookSettings
+            Webhook = new WebhookSettings
             {
                 EndpointUrl = WebhookUrl,
                 ApiKey = WebhookApiKey
             },
-            Crm = new HelixPhone.Models.CrmSettings
+            Crm = new CrmSettings
             {
                 Enabled = CrmEnabled,
                 LookupUrl = CrmLookupUrl
             },
-            Recording = new HelixPhone.Models.RecordingSettings
+            Recording = new RecordingSettings
             {
                 Enabled = RecordingEnabled,
                 UploadUrl = RecordingUploadUrl,
                 ApiKey = RecordingApiKey
             },
-            General = new HelixPhone.Models.GeneralSettings
+            General = new GeneralSettings
             {
                 CloseToTray = CloseToTray,
                 AutoRegister = AutoRegister

@@ -7,12 +7,12 @@ namespace HelixPhone;
 
 public partial class App : Application
 {
+    private SipService? _sipService;
+    private LogService? _logService;
     /// <summary>
     /// Shutdown can run from both Application_Exit and ProcessExit; this flag makes the second call
     /// a no-op.
     /// </summary>
-    private SipService? _sipService;
-    private LogService? _logService;
     private bool _disposed;
 
     private void Application_Startup(object sender, StartupEventArgs e)

@@ -258,8 +258,8 @@ public class ActiveCallViewModel : ViewModelBase
     /// </summary>
     public void StartIncoming(string number, string name)
     {
-        RemoteParty = !string.IsNullOrEmpty(name) ? $"{name} ({number})" : number;
         // Shows "Name (number)" when a name is given, otherwise just the number.
+        RemoteParty = !string.IsNullOrEmpty(name) ? $"{name} ({number})" : number;
         CallStatus = "Connected";
         _stopwatch.Restart();
         _durationTimer.Start();
